@@ -83,6 +83,8 @@ public sealed class RegionGuardService : ServiceBase
             // stops at the first one. Jobs without a live helper are given a failure result so
             // later queries stop reporting them as running.
             if (HelperAlive(job, pending)) { active = Text(pending, "id"); break; }
+            // As in Reconcile, a result that the helper wrote since the check above is kept.
+            if (File.Exists(Path.Combine(job, "result.json"))) continue;
             Save(Path.Combine(job, "result.json"), Obj("ok", false,
                 "error", "The previous service job was interrupted. Check the firewall state."));
         }
@@ -207,8 +209,11 @@ public sealed class RegionGuardService : ServiceBase
         // positive evidence.
         if (job != null && !HelperAlive(directory, job))
         {
-            Save(Path.Combine(directory, "result.json"), Obj("ok", false,
-                "error", "The firewall helper exited unexpectedly. Check the firewall state."));
+            // HelperAlive is also false once result.json exists, and the helper may have written
+            // it since the check above, so that result is kept.
+            if (!File.Exists(Path.Combine(directory, "result.json")))
+                Save(Path.Combine(directory, "result.json"), Obj("ok", false,
+                    "error", "The firewall helper exited unexpectedly. Check the firewall state."));
             active = null;
         }
     }
