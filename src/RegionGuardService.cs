@@ -163,7 +163,7 @@ public sealed class RegionGuardService : ServiceBase
                         catch (Exception error) { response = Obj("ok", false, "error", error.Message); }
                         WriteFrame(pipe, Json().Serialize(response));
                     }
-                    finally { if (timer != null) timer.Dispose(); }
+                    finally { timer.Dispose(); }
                 }
             }
             catch (Exception) { if (!stopping) Thread.Sleep(100); }
@@ -418,7 +418,7 @@ public sealed class RegionGuardService : ServiceBase
                     throw new UnauthorizedAccessException("Unexpected pipe server identity.");
                 var timer = new Timer(_ => pipe.Dispose(), null, 15000, Timeout.Infinite);
                 try { WriteFrame(pipe, request.ToString()); Console.Write(ReadFrame(pipe)); }
-                finally { if (timer != null) timer.Dispose(); }
+                finally { timer.Dispose(); }
             }
             return 0;
         }
